@@ -59,6 +59,15 @@ namespace RTXClient
         [DispId(6)]
         [MethodImpl(MethodImplOptions.InternalCall)]
         public virtual extern bool IsInstalled();
+
+        public virtual extern event _IRTXAPIEvents_OnEventEventHandler OnEvent;
+    }
+
+    [ComImport]
+    [CoClass(typeof(RTXAPIClass))]
+    [Guid("9C415AA6-E346-43B8-ADA8-EACD080235A4")]
+    public interface RTXAPI : IRTXAPI, _IRTXAPIEvents_Event
+    {
     }
 
     [ComImport]
@@ -73,6 +82,13 @@ namespace RTXClient
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(1)]
         void OnEvent([In][MarshalAs(UnmanagedType.Struct)] object vObjectID, [In] int lEvent, [In][MarshalAs(UnmanagedType.Struct)] object vProperty);
+    }
+    [ComVisible(false)]
+    [TypeLibType(TypeLibTypeFlags.FHidden)]
+    [ComEventInterface(typeof(_IRTXAPIEvents), typeof(_IRTXAPIEvents_EventProvider))]
+    public interface _IRTXAPIEvents_Event
+    {
+        event _IRTXAPIEvents_OnEventEventHandler OnEvent;
     }
     internal sealed partial class _IRTXAPIEvents_EventProvider: _IRTXAPIEvents_Event, IDisposable
     {
