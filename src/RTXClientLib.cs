@@ -102,8 +102,8 @@ namespace RTXClient
         private void Init()
         {
             System.Runtime.InteropServices.ComTypes.IConnectionPoint pCP = null;
-            System.Guid tmpGUID = new System.Guid(new byte[]{  (byte)0x71, (byte)0xBB, (byte)0x5A, (byte)0x64, (byte)0x10, (byte)0x76, (byte)0x79, (byte)0x46, (byte)0x90, (byte)0x66, (byte)0x89, (byte)0x35, (byte)0xA6, (byte)0xBB, (byte)0x9, (byte)0x8E});
-            m_ConnectionPointContainer.FindConnectionPoint(ref tmpGUID, out pCP);
+            System.Guid eventInterfaceGuid = typeof(_IRTXAPIEvents).GUID;
+            m_ConnectionPointContainer.FindConnectionPoint(ref eventInterfaceGuid, out pCP);
             m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)pCP;
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
