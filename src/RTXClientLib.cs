@@ -101,10 +101,8 @@ namespace RTXClient
         /// </summary>
         private void Init()
         {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint pCP = null;
             System.Guid eventInterfaceGuid = typeof(_IRTXAPIEvents).GUID;
-            m_ConnectionPointContainer.FindConnectionPoint(ref eventInterfaceGuid, out pCP);
-            m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)pCP;
+            m_ConnectionPointContainer.FindConnectionPoint(ref eventInterfaceGuid, out m_ConnectionPoint);
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
@@ -120,11 +118,9 @@ namespace RTXClient
                 // Each subscription gets its own sink and cookie, so adding the same handler twice
                 // advises twice and needs two removals.
                 _IRTXAPIEvents_SinkHelper eventSinkHelper = new _IRTXAPIEvents_SinkHelper();
-                int cookie = 0;
                 // If Advise throws, the helper is never added to the list, so there is nothing
                 // left to unadvise.
-                m_ConnectionPoint.Advise(eventSinkHelper, out cookie);
-                eventSinkHelper.m_dwCookie = cookie;
+                m_ConnectionPoint.Advise(eventSinkHelper, out eventSinkHelper.m_dwCookie);
                 eventSinkHelper.m_OnEventDelegate = eventSink;
                 m_aEventSinkHelpers.Add(eventSinkHelper);
             }
