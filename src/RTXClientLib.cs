@@ -111,7 +111,7 @@ namespace RTXClient
             System.Threading.Monitor.Enter(this);
             try
             {
-                if ((m_ConnectionPoint == null))
+                if (m_ConnectionPoint == null)
                 {
                     Init();
                 }
@@ -135,7 +135,7 @@ namespace RTXClient
             System.Threading.Monitor.Enter(this);
             try
             {
-                if ((m_aEventSinkHelpers != null))
+                if (m_aEventSinkHelpers != null)
                 {
                     // The count is read before RemoveAt; this is sound only because the loop
                     // breaks right after the removal.
@@ -144,7 +144,7 @@ namespace RTXClient
                     {
                         _IRTXAPIEvents_SinkHelper eventSinkHelper = (_IRTXAPIEvents_SinkHelper)m_aEventSinkHelpers[i];
                         // Only the first matching subscription is removed per call.
-                        if ((eventSinkHelper.m_OnEventDelegate != null) && eventSinkHelper.m_OnEventDelegate.Equals(eventSink))
+                        if (eventSinkHelper.m_OnEventDelegate != null && eventSinkHelper.m_OnEventDelegate.Equals(eventSink))
                         {
                             m_aEventSinkHelpers.RemoveAt(i);
                             m_ConnectionPoint.Unadvise(eventSinkHelper.m_dwCookie);
@@ -198,7 +198,7 @@ namespace RTXClient
         {
             // The cookie and delegate are set only after Advise returns, so an event arriving in
             // between finds no delegate and is dropped.
-            if ((m_OnEventDelegate != null))
+            if (m_OnEventDelegate != null)
             {
                 m_OnEventDelegate(vObjectID, lEvent, vProperty);
             }

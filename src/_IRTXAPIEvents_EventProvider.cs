@@ -17,7 +17,7 @@ namespace RTXClient
             System.Threading.Monitor.Enter(this);
             try
             {
-                if ((m_ConnectionPoint != null))
+                if (m_ConnectionPoint != null)
                 {
                     foreach (_IRTXAPIEvents_SinkHelper eventSinkHelper in m_aEventSinkHelpers)
                     {
